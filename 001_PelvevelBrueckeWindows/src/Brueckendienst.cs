@@ -3,6 +3,7 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json.Nodes;
 using Pelvevel.Bruecke.Kern;
+using Pelvevel.Bruecke.Kern.Ablage;
 using Pelvevel.Bruecke.Kern.Odoo;
 using Pelvevel.Bruecke.Windows.Oberflaeche;
 
@@ -23,7 +24,6 @@ public sealed class Brueckendienst
     private volatile bool _wartenLaeuft;
     // Wartung: solange keine NEUEN Aufträge angenommen werden, laufende Arbeit zu Ende führen
     private volatile bool _annahmeGesperrt;
-    private int _signaturFehler;
     private int _lizenzOfflineRunden;
     private DateTime _letzterErfolg = DateTime.MinValue;
     private int _takt = 3;
@@ -189,50 +189,41 @@ public sealed class Brueckendienst
                     Protokoll.Info($"Verbindung {Kopplung.Base} wiederhergestellt (getrennt seit {_getrenntSeit.ToLocalTime():HH:mm:ss}, {war.Days}T {war.Hours}h {war.Minutes}min)");
                     Interlocked.Exchange(ref _getrenntGemeldet, 0);
                     // Geräteinfo nach der Wiederverbindung erneut melden
-                    _erkennung = Task.Run(async () =>
-                    {
-                        try { await GeraeteInfoSendenAsync(ct, true); }
-                        catch (Exception e) when (e is not OperationCanceledException)
-                        {
-                            Protokoll.Fehler($"geraete-info: {e.Message}");
-                        }
-                    });
+                    _erkennung = GeraeteInfoImHintergrund(ct);
                 }
-                // Long poll: returns when jobs arrive or after at most the configured number of
-                // seconds.
-                var warten = await _odoo.WartenAsync(Konfiguration.ZeitlimitS.Inhalt, ct);  // wartet auf Aufträge, höchstens so viele Sekunden
-                _odoo.Jetzt = warten.Now;
-                // The server's poll interval in milliseconds is kept in whole seconds between 2
-                // and 30; for example 45000 ms becomes 30.
-                _takt = Math.Clamp(warten.PollIntervalMs / 1000, 2, 30);
-
-                var anzahl = warten.Auftraege.Count(a => string.Equals(a.Signierkette, "signierfehler", StringComparison.OrdinalIgnoreCase));
-                // The warning is only updated when the number of jobs with failed signature checks
-                // changes.
-                if (anzahl != _signaturFehler)
-                {
-                    _signaturFehler = anzahl;
-                    Warnung.Wartesog($"signierfehler-{Kopplung.Base}", anzahl > 0,
-                        string.Format(Texte.T("Signaturprüfung fehlgeschlagen ({0} Auftrag/Aufträge) – Signaturlizenz oder Zeitstempelserver prüfen.", "Signature check failed ({0} job(s)) – check signature license or timestamp server."), anzahl));
-                }
+                // Long poll: returns when a job arrives or after the server's own waiting time.
+                var warten = await _odoo.WartenAsync(_faehigkeitenStand, ct);
+                // The server's poll delay (0..60 s, clamped by OdooKlient) is kept between 2 and
+                // 30 s for the freshness test; for example 45 becomes 30.
+                _takt = Math.Clamp(warten.NaechsterAufrufIn, 2, 30);
+                // Der Server will die Geräte neu gemeldet haben
+                if (warten.GeraeteInfoAnfordern && (_erkennung is null || _erkennung.IsCompleted))
+                    _erkennung = GeraeteInfoImHintergrund(ct);
 
                 // Zurückstellungen nach einer Stunde verwerfen
                 foreach (var alt in _abgebrochen.Where(x => DateTime.UtcNow - x.Value > TimeSpan.FromHours(1)).Select(x => x.Key).ToList())
                     _abgebrochen.Remove(alt);
+                // Vom Server abgebrochene Aufträge werden nicht mehr ausgeführt.
+                foreach (var id in warten.Abgebrochen ?? [])
+                    _abgebrochen[id] = DateTime.UtcNow;
 
-                foreach (var auftrag in warten.Auftraege)
+                if (warten.Auftrag is { } auftrag)
                 {
-                    // Jobs set aside, for example scans already filed and cancelled on the server,
-                    // are skipped until their one-hour entry expires.
-                    if (_abgebrochen.TryGetValue(auftrag.JobId, out var seit)) { Protokoll.Info($"Auftrag {auftrag.JobId}: zurückgestellt (wurde vergangen {(seit.ToLocalTime()):HH:mm:ss} nicht ausgeführt)"); continue; }
+                    // Jobs set aside, for example ones cancelled on the server, are skipped until
+                    // their one-hour entry expires.
+                    if (_abgebrochen.TryGetValue(auftrag.JobId, out var seit)) Protokoll.Info($"Auftrag {auftrag.JobId}: zurückgestellt (abgebrochen {(seit.ToLocalTime()):HH:mm:ss}, nicht ausgeführt)");
                     // While intake is locked, jobs stay on the server and are offered again in a
                     // later poll.
-                    if (_annahmeGesperrt) { Protokoll.Info($"Auftrag {auftrag.JobId} bleibt beim Server (annahme gesperrt); wird zurückgestellt, bis die Abholung wieder öffnet"); _wartenLaeuft = false; continue; }
-                    _wartenLaeuft = false;
-                    _auftragLaeuft = true;
-                    try { await AuftragAsync(auftrag, ct); }
-                    finally { _auftragLaeuft = false; }
+                    else if (_annahmeGesperrt) { Protokoll.Info($"Auftrag {auftrag.JobId} bleibt beim Server (annahme gesperrt); wird zurückgestellt, bis die Abholung wieder öffnet"); _wartenLaeuft = false; }
+                    else
+                    {
+                        _wartenLaeuft = false;
+                        _auftragLaeuft = true;
+                        try { await AuftragAsync(auftrag, ct); }
+                        finally { _auftragLaeuft = false; }
+                    }
                 }
+                if (warten.NaechsterAufrufIn > 0) await Task.Delay(TimeSpan.FromSeconds(warten.NaechsterAufrufIn), ct);
             }
             catch (OperationCanceledException) when (ct.IsCancellationRequested) { break; }
             catch (OdooFehler e) when (e.Code == "client_nicht_angemeldet")
@@ -265,10 +256,9 @@ public sealed class Brueckendienst
     {
         try
         {
-            Protokoll.Info($"Auftrag {a.JobId}: {Texte.Auftragsart(a.Schritt)} → Drucker „{a.Drucker}\u201c, Duplex {a.Duplex}, Kopien {a.Kopien}, Formular {a.Formular}"
-                + $", Seite[n] {a.Seiten ?? "alle"}" + (a.Schritt == Aufgaben.Fortbildung ? $", Scanner „{a.ScannerName}\u201c/Quelle {a.Quelle ?? "-"}/Auflösung {a.Aufloesung}" : "")
-                + (a.Schritt == Aufgaben.Fortbildung ? $" ({a.DokumentProSeite}/Seite)" : "") + $", Mindestqualität {a.Signierkette}");
-            await (a.Schritt == Aufgaben.Fortbildung ? ScanAsync(a, ct) : DruckAsync(a, ct));
+            Protokoll.Info($"Auftrag {a.JobId}: {Texte.Auftragsart(a.Aktion)} → Drucker „{a.Drucker}\u201c, Duplex {a.Duplex}, Kopien {a.Kopien}, Formular {a.Formular}"
+                + (a.Aktion == "scannen" ? $", Scanner „{a.Scanner}\u201c/Quelle {a.Quelle ?? "-"}/Farbe {a.Farbe}" : ""));
+            await (a.Aktion == "scannen" ? ScanAsync(a, ct) : DruckAsync(a, ct));
         }
         catch (Exception e) when (e is not OperationCanceledException || !ct.IsCancellationRequested)
         {
@@ -325,67 +315,30 @@ public sealed class Brueckendienst
 
     private async Task ScanAsync(Auftrag a, CancellationToken ct)
     {
-        var farbig = a.Aufloesung == Aufgaben.FortbildungFarbe300;
-        Scannen.Ergebnis e;
+        var e = await Scannen.AusfuehrenAsync(a.Scanner, a.Duplex == true, a.Farbe, 300, ct, a.Quelle);
         try
         {
-            e = await Scannen.AusfuehrenAsync(a.ScannerId, a.Quelle, farbig, Formular.JpegQualitaetAuswahl0_100, a.Aufloesung, ScanGrenze, ct, null, null);
-        }
-        catch (Scannen.Abbruch ab)
-        {
-            // Abbruch: bereits zwischengespeicherte Seiten als Teilergebnis verwenden
-            var teil = Ablage.TeilErgebnis(a.JobId);
-            // Without any buffered pages the abort is passed on, and the job is reported as
-            // failed.
-            if (teil is null || teil.Layload.Length == 0) throw;
-            Protokoll.Info($"Auftrag {a.JobId}: Scan beendet, {teil.Seites.Count} Seite(n) zwischengespeichert – werden zurückgespielt");
-            e = new Scannen.Ergebnis(teil.Layload, teil.Seites.Count, 0, 0, teil.ErzeugteBytes, teil.Ergebnis, ab.Detail);
-        }
-        // If regulated signing is requested, the scan is handed to the server and filing here is
-        // skipped; a server without that support is told the job is signed, and filing goes on as
-        // usual.
-        if (a.ScannSignieren)
-            try
+            // Über der Grenze wird Stufe für Stufe verkleinert.
+            var pdf = e.Pdf.Length > ScanGrenze ? Scannen.Verkleinern(e, ScanGrenze) : e.Pdf;
+            var nurLokal = Konfiguration.ScanNurLokal.Inhalt;
+            var gespeichert = false;
+            if (Konfiguration.ScanKopie.Inhalt || nurLokal)
             {
-                await _odoo.ErgebnisAsync(a, "signing_requested", Signieren.AngefordertCode, e.Detail, e.Seiten, false, ct);
-                Protokoll.Info($"Auftrag {a.JobId}: gescannt, wartet auf geregelte Signatur");
-                return;
+                var ordner = Konfiguration.ScanOrdner.Inhalt;
+                Ablage.Speichern(pdf, ordner, false, a.Dateiname, a.Formular, ".pdf");
+                // Einzelseiten als JPEG daneben: name_1.jpg, name_2.jpg …
+                if (Konfiguration.ScanEinzelseiten.Inhalt)
+                    for (var i = 0; i < e.Einzelbilder.Count; i++)
+                        Ablage.Speichern(File.ReadAllBytes(e.Einzelbilder[i]), ordner, false,
+                            $"{Dateiname.Bereinigen(a.Dateiname, a.Formular, DateTime.Now)}_{i + 1}", a.Formular, ".jpg");
+                gespeichert = true;
             }
-            catch (OdooFehler f) when (f.Code == "signieren_nicht_unterstuetzt")
-            {
-                await _odoo.ErgebnisAsync(a, "signed", "", "",
-                    null, false, ct);
-                Protokoll.Info($"Auftrag {a.JobId}: Server unterstützt kein geregelte Signatur – wird im Web-Standardweg teilweise angehängt");
-            }
-        byte[]? sicherung = null;
-        try
-        {
-            Ablage.Speichern(e.Daten, Konfiguration.ScanOrdner.Inhalt, Konfiguration.ScanArt.Inhalt,
-                a.Dateiname, a.Formular, e.Erweiterung);
-            // When scans are removed from the server after filing, a backup copy is made first so
-            // the server keeps something.
-            if (Konfiguration.ScanAusServerEntfernen.Inhalt && Konfiguration.ScanOrdner.Inhalt.Length > 0)
-                sicherung = await _odoo.FehlerSichern(a, e.Daten, e.Erweiterung, ct);  // vor dem Entfernen sichern
-            await _odoo.ErgebnisAsync(a, e.Detail is null ? "scanned" : "error", "", e.Detail, e.Seiten, e.Detail is null, ct);
+            if (!nurLokal)
+                await _odoo.DateiAsync(a, pdf, Dateiname.Bereinigen(a.Dateiname, a.Formular, DateTime.Now) + ".pdf", "application/pdf", ct);
+            await FertigMeldenAsync(a, null, e.Seiten, gespeichert, ct);
+            Protokoll.Info($"Auftrag {a.JobId}: gescannt, {e.Seiten} Seite(n){(nurLokal ? ", nur lokal" : "")}");
         }
-        catch (BrueckenFehler f)
-        {
-            // A storage error is reported to the server and ends this job; if the report itself
-            // fails, it is only logged.
-            try { await _odoo.ErgebnisAsync(a, "error", f.Code, f.Message, e.Seiten, false, ct); }
-            catch (Exception rueck) { Protokoll.Fehler($"ergebnis {a.JobId}: {rueck.Message}"); }
-            return;
-        }
-        // Ablage gelungen: bei „Server entfernen“ zurückstellen – auf dem Server bleibt nur die Sicherung
-        if (Konfiguration.ScanAusServerEntfernen.Inhalt && Konfiguration.ScanOrdner.Inhalt.Length > 0)
-        {
-            // The job is marked as set aside before it is cancelled on the server, so a poll that
-            // still returns it does not process it a second time.
-            _abgebrochen[a.JobId] = DateTime.UtcNow;
-            try { await _odoo.AbbruchAsync(a.JobId, "", sicherung, a.Verzeichnis, a.ScannerName, ct); }
-            catch (Exception q) { Protokoll.Fehler($"abbruch {a.JobId}: {q.Message}"); }
-        }
-        Protokoll.Info($"Auftrag {a.JobId}: gescannt, {e.Seiten} Seite(n){(e.Detail is null ? "" : ", " + e.Detail)}");
+        finally { Scannen.Aufraeumen(e.Einzelbilder); }
     }
 
     private async Task SicherMeldenAsync(Auftrag a, string state, string code, string? detail, int? seiten, bool gespeichert, CancellationToken ct)
@@ -394,6 +347,15 @@ public sealed class Brueckendienst
         catch (Exception e) when (e is not OperationCanceledException)
         { Protokoll.Fehler($"ergebnis {a.JobId}: {e.Message}"); }
     }
+
+    private Task GeraeteInfoImHintergrund(CancellationToken ct) => Task.Run(async () =>
+    {
+        try { await GeraeteInfoSendenAsync(ct, true); }
+        catch (Exception e) when (e is not OperationCanceledException)
+        {
+            Protokoll.Fehler($"geraete-info: {e.Message}");
+        }
+    });
 
     /// Geräte bei der nächsten Runde neu suchen und melden.
     public void GeraeteNeuSuchen() => _naechsteSuche = DateTime.MinValue;

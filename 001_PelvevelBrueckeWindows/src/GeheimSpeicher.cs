@@ -105,8 +105,8 @@ public static class GeheimSpeicher
         {
             for (int i = 0; i < anzahl; i++)
             {
-                // The result is an array of pointers, one per credential, each nint.Size wide.
-                var c = Marshal.PtrToStructure<CREDENTIAL>( Marshal.ReadIntPtr( zeiger, i * nint.Size ) );
+                // The result is an array of pointers, one per credential, each IntPtr.Size wide.
+                var c = Marshal.PtrToStructure<CREDENTIAL>( Marshal.ReadIntPtr( zeiger, i * IntPtr.Size ) );
                 // Das Geraetegeheimnis aus dem unverwalteten Puffer kopieren, lesen, wieder ausradieren.
                 var blob = new byte[c.CredentialBlobSize];
                 Marshal.Copy( c.CredentialBlob, blob, 0, blob.Length );

@@ -293,7 +293,7 @@ public sealed class Konfiguration
     /// </summary>
     private static List<(string Adresse, string Name, Herkunft Herkunft)> ServerAusSchluesseln()
     {
-        var server = new List<(string, string, Herkunft)>();
+        var server = new List<(string Adresse, string Name, Herkunft Herkunft)>();
         foreach (var (wurzel, pfad, herkunft) in Orte)
         {
             using var k = wurzel.OpenSubKey(pfad + @"\Servers");

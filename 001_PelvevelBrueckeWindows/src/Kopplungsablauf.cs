@@ -178,6 +178,34 @@ public static class Kopplungsablauf
         }
     }
 
+    /// <summary>
+    /// Stille Kopplung als Firmenrechner mit dem Rollout-Schlüssel, ohne Browser. <c>null</c>, wenn
+    /// kein Schlüssel gesetzt, die stille Kopplung aus ist oder der Server den Schlüssel ablehnt;
+    /// dann folgt die Kopplung im Browser.
+    /// </summary>
+    public static async Task<Kopplung?> StillKoppelnAsync(
+        HttpClient http, string baseUrl, string appVersion, string maschinenId, Action<string> status, CancellationToken ct)
+    {
+        var schluessel = Konfiguration.RolloutKey.Inhalt;
+        if (schluessel.Length == 0 || !Konfiguration.StilleKopplung.Inhalt) return null;
+        var norm = Pruefen(baseUrl);
+        status(Texte.T("Kopplung als Firmenrechner …", "Pairing as company computer …"));
+        KopplungFertig fertig;
+        try
+        {
+            fertig = await new OdooKlient(http, norm).KopplungFirmaAsync(
+                Environment.MachineName + " (" + Environment.UserName + ")", appVersion, maschinenId, schluessel, ct, BenutzerKennung);
+        }
+        catch (OdooFehler e) { Protokoll.Info($"Stille Kopplung mit {norm} abgelehnt: {e.Code}"); return null; }
+        if (Adresse.Normalisieren(fertig.Base, OdooKlient.HttpErlaubt) != norm)
+            throw new InvalidOperationException("base passt nicht zur Kopplung");
+        var kopp = new Kopplung(norm, fertig.GeraetId, fertig.GeraetName, fertig.GeraetSecret);
+        GeheimSpeicher.Speichern(kopp);
+        if (fertig.LizenzId is { Length: > 0 } lizenzId) GeheimSpeicher.LizenzIdSpeichern(norm, lizenzId);
+        Protokoll.Info("Still gekoppelt: " + norm + ", Gerät " + kopp.GeraetId);
+        return kopp;
+    }
+
     public static async Task<Kopplung> KoppelnAsync(
         HttpClient http, string baseUrl, string appVersion, Action<string> status, CancellationToken ct,
         string? maschinenId = null)
@@ -200,7 +228,7 @@ public static class Kopplungsablauf
         if (Konfiguration.AutoKopplung.Inhalt && !Terminalserver)
             lauscher = WegA.LauschenAsync(start.Code, lokalToken, norm, portEnde.Token);
 
-        Process.Start(new ProcessStartInfo(klient.KoppelLink(start.Code)) { UseShellExecute = true });
+        TrayKontext.Oeffnen(klient.KoppelLink(start.Code));
         status(Texte.T($"Bitte im Browser bestätigen. Code: {start.Code}", $"Please confirm in the browser. Code: {start.Code}"));
 
         try

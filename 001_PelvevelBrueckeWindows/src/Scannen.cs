@@ -5,7 +5,7 @@ using Windows.Devices.Scanners;
 using Windows.Storage;
 using Pelvevel.Bruecke.Kern;
 using Pelvevel.Bruecke.Kern.Ablage;
-using Protokoll = Pelvevel.Bruecke.Kern.Protokoll;
+using Protokoll = Pelvevel.Bruecke.Windows.Protokoll;
 
 namespace Pelvevel.Bruecke.Windows;
 

@@ -35,9 +35,8 @@ internal sealed class TrayKontext : ApplicationContext
         _ui = SynchronizationContext.Current ?? new WindowsFormsSynchronizationContext();
         var proxy = Konfiguration.Proxy.Inhalt;
         // An empty proxy setting means no explicit proxy. The infinite timeout leaves time limits
-        // to the callers' cancellation tokens. The pooled connection lifetime of 5 minutes makes
-        // long-lived connections be reopened periodically.
-        _http = new HttpClient(new SocketsHttpHandler { Proxy = proxy.Length > 0 ? new System.Net.WebProxy(proxy) : null, UseProxy = true, PooledConnectionLifetime = TimeSpan.FromMinutes(5) })
+        // to the callers' cancellation tokens.
+        _http = new HttpClient(new HttpClientHandler { Proxy = proxy.Length > 0 ? new System.Net.WebProxy(proxy) : null, UseProxy = true })
         { Timeout = Timeout.InfiniteTimeSpan };
         _http.DefaultRequestHeaders.UserAgent.ParseAdd("PelvevelHardwareBridge/" + AppVersion + " (Windows)");
 
@@ -241,9 +240,10 @@ internal sealed class TrayKontext : ApplicationContext
         Oeffnen(url);
     }
 
-    private static void Oeffnen(string pfad)
+    /// <summary>Öffnet Datei, Ordner oder Link wie die Shell; außerhalb von Windows über xdg-open.</summary>
+    internal static void Oeffnen(string pfad)
     {
-        try { System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(pfad) { UseShellExecute = true }); }
+        try { System.Diagnostics.Process.Start(Environment.OSVersion.Platform == PlatformID.Win32NT ? new System.Diagnostics.ProcessStartInfo(pfad) { UseShellExecute = true } : new System.Diagnostics.ProcessStartInfo("xdg-open", "\"" + pfad + "\"")); }
         catch (Exception ex) { Protokoll.Fehler("Öffnen " + pfad + ": " + ex.Message); }
     }
 
@@ -271,7 +271,7 @@ internal sealed class TrayKontext : ApplicationContext
     {
         d.Beenden();
         // A failed server-side disconnect is only logged. The local pairing is still removed.
-        try { await new OdooKlient(_http, d.Kopplung.Base, d.Kopplung).TrennenAsync(); }
+        try { await new OdooKlient(_http, d.Kopplung.Base, d.Kopplung).TrennenAsync(_ende.Token); }
         catch (Exception ex) { Protokoll.Fehler("trennen: " + ex.Message); }
         GeheimSpeicher.Entfernen(d.Kopplung);
         lock (_dienste) _dienste.Remove(d);
@@ -411,7 +411,7 @@ internal sealed class TrayKontext : ApplicationContext
     {
         try
         {
-            var erg = await Drucken.AusfuehrenAsync(Oberflaeche.Testseite.Pdf(), null, null, 1, Texte.Produkt + " – Testseite");
+            var erg = await Drucken.AusfuehrenAsync(Oberflaeche.Testseite.Pdf(), null, null, 1, Texte.Produkt + " – Testseite", _ende.Token);
             _symbol.ShowBalloonTip(5000, Texte.ProduktName, Texte.T($"Testseite an „{erg.Drucker}“ gesendet", $"Test page sent to \"{erg.Drucker}\""), ToolTipIcon.Info);
         }
         catch (Exception ex) { _symbol.ShowBalloonTip(8000, Texte.ProduktName, ex is BrueckenFehler f ? Texte.Fehlertext(f.Code) + " – " + f.Message : ex.Message, ToolTipIcon.Error); }
@@ -421,7 +421,7 @@ internal sealed class TrayKontext : ApplicationContext
     {
         try
         {
-            var erg = await Scannen.AusfuehrenAsync(null, false, "grau", 300);
+            var erg = await Scannen.AusfuehrenAsync(null, false, "grau", 300, _ende.Token);
             // The timestamp in the file name, for example Testscan_2024-05-01_142233, keeps
             // repeated test scans from overwriting each other.
             var pfad = Ablage.Speichern(erg.Pdf, Konfiguration.ScanOrdner.Inhalt, false, $"Testscan_{DateTime.Now:yyyy-MM-dd_HHmmss}", "scan", ".pdf");
@@ -449,3 +449,6 @@ internal sealed class TrayKontext : ApplicationContext
         foreach (var d in DiensteKopie()) d.GeraeteNeuSuchen();
     }
 }
+
+/// <summary>Ein Update-Angebot für die Anzeige: Version und ob es installiert werden darf.</summary>
+public sealed record UpdateInfoAnzeige(string Version, bool InstallationErlaubt);

@@ -26,7 +26,7 @@ internal static class Gestaltung
         ShowInTaskbar = true,
         Font = SystemFonts.MessageBoxFont!,
         AutoScaleMode = AutoScaleMode.Dpi,
-        Icon = Symbol.Erzeugen(hell: true, groesse: 32)
+        Icon = Symbol.Erzeugen(verbunden: true, groesse: 32)
     };
 
     /// <summary>Hinweis-Zeile unter einem Eingabefeld, mit Abstand.</summary>
@@ -172,7 +172,7 @@ internal sealed class InfoDialog : Form
         MinimizeBox = false;
         Font = SystemFonts.MessageBoxFont!;
         AutoScaleMode = AutoScaleMode.Dpi;
-        Icon = Symbol.Erzeugen(hell: true, groesse: 32);
+        Icon = Symbol.Erzeugen(verbunden: true, groesse: 32);
 
 
         var panel = new FlowLayoutPanel
@@ -297,7 +297,7 @@ internal sealed class InfoDialog : Form
         var link = new LinkLabel { Text = anzeige, AutoSize = true, Margin = new Padding(3, 1, 3, 1) };
         // UseShellExecute hands http, mailto and tel targets to their registered handlers. Without
         // it, Process.Start would try to run the string as a program.
-        link.LinkClicked += (_, _) => Process.Start(new ProcessStartInfo(url) { UseShellExecute = true });
+        link.LinkClicked += (_, _) => TrayKontext.Oeffnen(url);
         return link;
     }
 

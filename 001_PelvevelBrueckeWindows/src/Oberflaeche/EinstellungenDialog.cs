@@ -154,7 +154,7 @@ internal sealed class EinstellungenDialog : Form
             var waehlen = new Button { Text = "…", Width = 32, Enabled = !ordner.Gesperrt };
             waehlen.Click += (_, _) =>
             {
-                using var dialog = new FolderBrowserDialog { SelectedPath = pfad.Text, UseDescriptionForTitle = true, Description = Konfiguration.Anzeige(typ) };
+                using var dialog = new FolderBrowserDialog { SelectedPath = pfad.Text, Description = Konfiguration.Anzeige(typ) };
                 if (dialog.ShowDialog() == DialogResult.OK) { pfad.Text = dialog.SelectedPath; Konfiguration.Setzen("Folder", dialog.SelectedPath, @"Print\" + typ); }
             };
             zellen.Controls.AddRange([auswahl, pfad, waehlen]);

@@ -116,6 +116,14 @@ public static class Texte
         _ => code,
     };
 
+    /// <summary>Die Art eines Auftrags für das Protokoll; Unbekanntes bleibt, wie es ist.</summary>
+    public static string Auftragsart(string aktion) => aktion switch
+    {
+        "drucken" => T("Druck", "print"),
+        "scannen" => T("Scan", "scan"),
+        _ => aktion,
+    };
+
     // ---------------------------------------------------- Anzeigehilfen ---
 
     /// <summary>Der letzte gültige Tag einer Frist. Die Frist im Ausweis ist

@@ -149,6 +149,58 @@ public sealed class LizenzDienst
     }
 
     /// <summary>
+    /// Eine Prüfrunde beim Lizenzserver (spez §6.2): frische Nonce, die Antwort vom Prüfer
+    /// bestätigt und abgelegt; eine Ablehnung mit Status, Meldung und Lizenzseite; ohne
+    /// Lizenzserver die abgelegte Lizenz (<see cref="Offline"/>).
+    /// </summary>
+    public async Task<LizenzZustand> RundeAsync(string adresse, string geraetId, string? lizenzId, string? enrollToken,
+        long odooJetzt, CancellationToken ct, string? nachweis = null)
+    {
+        JsonElement? gespeichert = null;
+        try { if (_speicher.Lesen(adresse) is { } json) gespeichert = JsonDocument.Parse(json).RootElement; }
+        catch (JsonException) { }
+        var nonce = Convert.ToHexString(System.Security.Cryptography.RandomNumberGenerator.GetBytes(16)).ToLowerInvariant();
+        var anfrage = new Dictionary<string, string?>
+        {
+            ["produkt"] = Produkt, ["adresse"] = adresse, ["geraet_id"] = geraetId, ["maschinen_id"] = _maschinenId,
+            ["lizenz_id"] = lizenzId, ["enroll_token"] = enrollToken, ["nachweis"] = nachweis, ["nonce"] = nonce,
+            ["app_version"] = _appVersion, ["os"] = "windows",
+        };
+        JsonElement antwort;
+        bool erfolg;
+        using (var frist = CancellationTokenSource.CreateLinkedTokenSource(ct))
+        {
+            frist.CancelAfter(TimeSpan.FromSeconds(30));
+            try
+            {
+                using var r = await _http.PostAsJsonAsync(new Uri(_server, "/api/v1/lizenz/pruefen"), anfrage, frist.Token);
+                erfolg = r.IsSuccessStatusCode;
+                // 5xx: der Lizenzserver ist da, aber nicht bereit – wie nicht erreichbar
+                if ((int)r.StatusCode >= 500)
+                    return Offline(gespeichert, adresse, geraetId, odooJetzt, await r.Content.ReadAsStringAsync());
+                antwort = JsonDocument.Parse(await r.Content.ReadAsStringAsync()).RootElement;
+            }
+            catch (Exception e) when (e is HttpRequestException or JsonException
+                || (e is OperationCanceledException && !ct.IsCancellationRequested))
+            {
+                return Offline(gespeichert, adresse, geraetId, odooJetzt, null);
+            }
+        }
+        string? Feld(string name) => antwort.ValueKind == JsonValueKind.Object && antwort.TryGetProperty(name, out var w)
+            && w.ValueKind == JsonValueKind.String ? w.GetString() : null;
+        if (!erfolg || antwort.ValueKind != JsonValueKind.Object || !antwort.TryGetProperty("lizenz", out var lizenz))
+            return new LizenzZustand(Feld("status") ?? "lizenz_fehlt", Feld("meldung"), null, true, LizenzseiteGeprueft(Feld("lizenzseite")));
+        var pr = _pruefer.Pruefen(lizenz,
+            new PruefKontext(Produkt, adresse, geraetId, _maschinenId, nonce, Jetzt(odooJetzt), _speicher.ZuletztGesehen));
+        if (!pr.Ok)
+            return new LizenzZustand(pr.Status, Feld("meldung"), pr.Claims, true, LizenzseiteGeprueft(Feld("lizenzseite")));
+        _speicher.Schreiben(adresse, lizenz.GetRawText());
+        // Ab jetzt zählt die Uhr vom Ausstellungszeitpunkt des Lizenzservers an monoton weiter.
+        lock (_sperre) { _anker = AusgestelltOder(lizenz, _pcZeit()); _ankerMonoton = _monoton(); }
+        return new LizenzZustand("ok", Feld("meldung"), pr.Claims, true);
+    }
+
+    /// <summary>
     /// Checks the stored licence without the server; the result always has Online false.
     /// </summary>
     private LizenzZustand Offline(JsonElement? gespeichert, string adresse, string geraetId, long? odooZeit, string? meldung)

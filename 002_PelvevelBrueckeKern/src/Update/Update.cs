@@ -97,9 +97,9 @@ public static class UpdateDienst
         var tmp = zielDatei + ".part";
         long gesamt = 0;
         using var sha = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
-        await using (var aus = new FileStream(tmp, FileMode.Create, FileAccess.Write, FileShare.None))
+        using (var aus = new FileStream(tmp, FileMode.Create, FileAccess.Write, FileShare.None))
         {
-            await using var ein = await antwort.Content.ReadAsStreamAsync(ct);
+            using var ein = await antwort.Content.ReadAsStreamAsync(ct);
             var puffer = new byte[81920];
             int n;
             while ((n = await ein.ReadAsync(puffer, ct)) > 0)
@@ -135,4 +135,31 @@ public static class Herstellerbeleg
     ];
 
     public sealed record App(string Version, string Sha256, long? Groesse);
+
+    /// <summary>
+    /// Prüft die signierte Versionsdatei (JSON, je Betriebssystem <c>{ version, sha256, groesse }</c>)
+    /// gegen einen der Schlüssel (SPKI, Base64; Signatur ECDSA P-256 als r‖s in Base64) und
+    /// liefert den Eintrag für <paramref name="os"/>.
+    /// </summary>
+    public static App Pruefen(string? versionsdatei, string? versionsdateiSig, string os, IReadOnlyList<string> schluessel)
+    {
+        try
+        {
+            if (versionsdatei is null || versionsdateiSig is null) throw new FormatException("Versionsdatei oder Signatur fehlt");
+            var daten = System.Text.Encoding.UTF8.GetBytes(versionsdatei);
+            var sig = Convert.FromBase64String(versionsdateiSig);
+            if (!schluessel.Any(s => Lizenz.Ecdsa.Gueltig(s, daten, sig)))
+                throw new UpdateFehler("hersteller_ungueltig", "Signatur der Versionsdatei ungültig");
+            var eintrag = JsonNode.Parse(versionsdatei)?[os] as JsonObject ?? throw new FormatException("kein Eintrag für " + os);
+            var version = eintrag["version"]?.GetValue<string>();
+            var sha = eintrag["sha256"]?.GetValue<string>()?.ToLowerInvariant();
+            if (string.IsNullOrEmpty(version) || sha is not { Length: 64 } || !sha.All(Uri.IsHexDigit))
+                throw new FormatException("Eintrag unvollständig");
+            return new App(version!, sha, eintrag["groesse"]?.GetValue<long>());
+        }
+        catch (Exception e) when (e is FormatException or JsonException or InvalidOperationException or ArgumentException or InvalidCastException)
+        {
+            throw new UpdateFehler("hersteller_ungueltig", "Versionsdatei ungültig: " + e.Message);
+        }
+    }
 }
