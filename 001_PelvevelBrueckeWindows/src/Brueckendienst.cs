@@ -192,12 +192,13 @@ public sealed class Brueckendienst
                     _erkennung = GeraeteInfoImHintergrund(ct);
                 }
                 // Long poll: returns when a job arrives or after the server's own waiting time.
-                var warten = await _odoo.WartenAsync(_faehigkeitenStand, ct);
+                var gemeldet = _faehigkeitenStand;
+                var warten = await _odoo.WartenAsync(gemeldet, ct);
                 // The server's poll delay (0..60 s, clamped by OdooKlient) is kept between 2 and
                 // 30 s for the freshness test; for example 45 becomes 30.
                 _takt = Math.Clamp(warten.NaechsterAufrufIn, 2, 30);
-                // Der Server will die Geräte neu gemeldet haben
-                if (warten.GeraeteInfoAnfordern && (_erkennung is null || _erkennung.IsCompleted))
+                // Der Server will die Geräte neu gemeldet haben – außer, sie sind seit der Anfrage schon gemeldet.
+                if (warten.GeraeteInfoAnfordern && _faehigkeitenStand == gemeldet && (_erkennung is null || _erkennung.IsCompleted))
                     _erkennung = GeraeteInfoImHintergrund(ct);
 
                 // Zurückstellungen nach einer Stunde verwerfen

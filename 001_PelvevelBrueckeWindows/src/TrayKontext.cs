@@ -240,10 +240,10 @@ internal sealed class TrayKontext : ApplicationContext
         Oeffnen(url);
     }
 
-    /// <summary>Öffnet Datei, Ordner oder Link wie die Shell; außerhalb von Windows über xdg-open.</summary>
+    /// <summary>Öffnet Datei, Ordner oder Link wie die Shell; außerhalb von Windows über xdg-open (mit „/“ statt „\“).</summary>
     internal static void Oeffnen(string pfad)
     {
-        try { System.Diagnostics.Process.Start(Environment.OSVersion.Platform == PlatformID.Win32NT ? new System.Diagnostics.ProcessStartInfo(pfad) { UseShellExecute = true } : new System.Diagnostics.ProcessStartInfo("xdg-open", "\"" + pfad + "\"")); }
+        try { System.Diagnostics.Process.Start(Environment.OSVersion.Platform == PlatformID.Win32NT ? new System.Diagnostics.ProcessStartInfo(pfad) { UseShellExecute = true } : new System.Diagnostics.ProcessStartInfo("xdg-open", "\"" + pfad.Replace('\\', '/') + "\"")); }
         catch (Exception ex) { Protokoll.Fehler("Öffnen " + pfad + ": " + ex.Message); }
     }
 
