@@ -28,7 +28,9 @@ public static class Drucken
         var einstellungen = new PrinterSettings();
         if (!string.IsNullOrEmpty( drucker ))
         {
-            einstellungen.PrinterName = drucker;
+            // Mono wirft bei einem unbekannten Namen; der Name steht dann trotzdem, und IsValid ist false.
+            try { einstellungen.PrinterName = drucker; }
+            catch (NullReferenceException) { }
             if (!einstellungen.IsValid)
                 throw new BrueckenFehler( "drucker_fehlt",
                     $"Drucker „{drucker}“ ist auf diesem Rechner nicht vorhanden" );

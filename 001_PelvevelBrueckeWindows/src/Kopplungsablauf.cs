@@ -170,8 +170,10 @@ public static class Kopplungsablauf
     {
         get
         {
-            var sid = System.Security.Principal.WindowsIdentity.GetCurrent().User?.Value
-                      ?? Environment.UserDomainName + "\\" + Environment.UserName;
+            string? sid = null;
+            // Mono kennt keine SID (NotImplementedException): dann Domäne und Benutzername
+            try { sid = System.Security.Principal.WindowsIdentity.GetCurrent().User?.Value; } catch (NotImplementedException) { }
+            sid ??= Environment.UserDomainName + "\\" + Environment.UserName;
             // Hashes the SID, or domain and user name when there is none, with a fixed prefix, and
             // keeps 32 hex characters, i.e. the first 16 bytes of the digest.
             return Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes("hardware-bridge|benutzer|" + sid)))[..32].ToLowerInvariant();
