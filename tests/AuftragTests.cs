@@ -152,7 +152,7 @@ public sealed class AuftragTests : IDisposable
         var nurSpeichern = await Ergebnis(await Auftrag(new() { ["aktion"] = "drucken", ["formular"] = "mahnung", ["dateiname"] = "M-1", ["dokument_pfad"] = pdf }));
         Assert.True(nurSpeichern["gespeichert"]!.GetValue<bool>());
         Assert.True(File.Exists(Path.Combine(_ablage, "sonstiges", "M-1.pdf")));
-        Assert.Empty(Directory.GetFiles(Gedruckt).Where(f => !vorher.Contains(f)));
+        Assert.DoesNotContain(Directory.GetFiles(Gedruckt), f => !vorher.Contains(f));
 
         var beides = await Ergebnis(await Auftrag(new() { ["aktion"] = "drucken", ["formular"] = "rechnung", ["dateiname"] = "R-1", ["dokument_pfad"] = pdf }));
         Assert.Equal("done", beides["state"]!.ToString());

@@ -322,20 +322,20 @@ public sealed class Brueckendienst
             // Über der Grenze wird Stufe für Stufe verkleinert.
             var pdf = e.Pdf.Length > ScanGrenze ? Scannen.Verkleinern(e, ScanGrenze) : e.Pdf;
             var nurLokal = Konfiguration.ScanNurLokal.Inhalt;
+            var name = Dateiname.Bereinigen(a.Dateiname, a.Formular, DateTime.Now);
             var gespeichert = false;
             if (Konfiguration.ScanKopie.Inhalt || nurLokal)
             {
                 var ordner = Konfiguration.ScanOrdner.Inhalt;
-                Ablage.Speichern(pdf, ordner, false, a.Dateiname, a.Formular, ".pdf");
+                Ablage.Speichern(pdf, ordner, false, name, a.Formular, ".pdf");
                 // Einzelseiten als JPEG daneben: name_1.jpg, name_2.jpg …
                 if (Konfiguration.ScanEinzelseiten.Inhalt)
                     for (var i = 0; i < e.Einzelbilder.Count; i++)
-                        Ablage.Speichern(File.ReadAllBytes(e.Einzelbilder[i]), ordner, false,
-                            $"{Dateiname.Bereinigen(a.Dateiname, a.Formular, DateTime.Now)}_{i + 1}", a.Formular, ".jpg");
+                        Ablage.Speichern(File.ReadAllBytes(e.Einzelbilder[i]), ordner, false, $"{name}_{i + 1}", a.Formular, ".jpg");
                 gespeichert = true;
             }
             if (!nurLokal)
-                await _odoo.DateiAsync(a, pdf, Dateiname.Bereinigen(a.Dateiname, a.Formular, DateTime.Now) + ".pdf", "application/pdf", ct);
+                await _odoo.DateiAsync(a, pdf, name + ".pdf", "application/pdf", ct);
             await FertigMeldenAsync(a, null, e.Seiten, gespeichert, ct);
             Protokoll.Info($"Auftrag {a.JobId}: gescannt, {e.Seiten} Seite(n){(nurLokal ? ", nur lokal" : "")}");
         }
