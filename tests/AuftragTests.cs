@@ -94,7 +94,8 @@ public sealed class AuftragTests : IDisposable
         Assert.Equal(2, e["seiten"]!.GetValue<int>());
         using var pdf = PdfDocument.Open(await NeuGedruckt(vorher));
         Assert.Equal(2, pdf.NumberOfPages);
-        // Geräte gleich beim Start gemeldet
+        // Geräte gleich beim Start gemeldet (im Hintergrund, daher kurz warten)
+        for (var i = 0; i < 40 && (await _odoo.Steuern("/steuerung/zustand"))!["geraete_info"]!.AsObject().Count == 0; i++) await Task.Delay(250);
         Assert.NotEmpty((await _odoo.Steuern("/steuerung/zustand"))!["geraete_info"]!.AsObject());
     }
 

@@ -194,7 +194,9 @@ internal sealed class EinstellungenDialog : Form
         var scanner = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Width = 420, Enabled = !standard.Gesperrt };
         scanzellen.Controls.Add(new Label { Text = Texte.T("Standard-Scanner:", "Default scanner:"), AutoSize = true, Margin = new Padding(3, 10, 3, 0) });
         scanzellen.Controls.Add(scanner);
-        _ = Task.Run(async () =>
+        // Erst suchen, wenn die Auswahl ein Fenster hat: ohne es wirft BeginInvoke, und die Liste bliebe leer.
+        EventHandler? suchen = null;
+        scanner.HandleCreated += suchen = (_, _) => { scanner.HandleCreated -= suchen; _ = Task.Run(async () =>
         {
             var geraete = await Scannen.GeraeteAsync();
             // The scan runs off the UI thread, so the combo is filled through BeginInvoke. This
@@ -211,7 +213,7 @@ internal sealed class EinstellungenDialog : Form
                 // first found device.
                 scanner.SelectedIndexChanged += (_, _) => Konfiguration.Setzen("DefaultScanner", scanner.SelectedIndex == 0 ? "" : (string)scanner.SelectedItem, "Scan");
             });
-        });
+        }); };
         seite.Controls.Add(scanzellen);
         return seite;
     }
