@@ -68,7 +68,9 @@ public sealed class AuftragTests : IDisposable
     {
         for (var i = 0; i < 40; i++)
         {
-            if (Directory.GetFiles(Gedruckt, "*.pdf").FirstOrDefault(f => !vorher.Contains(f)) is { } neu) return neu;
+            // cups-pdf schreibt die Datei nach und nach: fertig ist sie mit %%EOF am Ende
+            if (Directory.GetFiles(Gedruckt, "*.pdf").FirstOrDefault(f => !vorher.Contains(f)) is { } neu
+                && System.Text.Encoding.ASCII.GetString(File.ReadAllBytes(neu)).TrimEnd().EndsWith("%%EOF")) return neu;
             await Task.Delay(250);
         }
         throw new TimeoutException("nichts gedruckt");
