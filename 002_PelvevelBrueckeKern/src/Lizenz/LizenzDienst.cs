@@ -159,7 +159,7 @@ public sealed class LizenzDienst
         JsonElement? gespeichert = null;
         try { if (_speicher.Lesen(adresse) is { } json) gespeichert = JsonDocument.Parse(json).RootElement; }
         catch (JsonException) { }
-        var nonce = Convert.ToHexString(System.Security.Cryptography.RandomNumberGenerator.GetBytes(16)).ToLowerInvariant();
+        var nonce = Anmeldung.Hb1.NeueNonce();
         var anfrage = new Dictionary<string, string?>
         {
             ["produkt"] = Produkt, ["adresse"] = adresse, ["geraet_id"] = geraetId, ["maschinen_id"] = _maschinenId,
