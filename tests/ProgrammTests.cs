@@ -190,6 +190,31 @@ public class ProgrammTests : IDisposable
     }
 
     [Fact]
+    public void TrayTextMitZweiKopplungenBleibtUnterDerGrenze()
+    {
+        // Zwei Kopplungen ergeben einen Tray-Text über 63 Zeichen, die Grenze von NotifyIcon.Text unter .NET Framework 4.8
+        var a = new Kopplung("https://localhost:9", "1", "Kasse vorne", "x");
+        var b = new Kopplung("https://localhost:19", "2", "Lager hinten", "y");
+        GeheimSpeicher.Speichern(a);
+        GeheimSpeicher.Speichern(b);
+        var vorher = SynchronizationContext.Current;
+        WindowsFormsSynchronizationContext.AutoInstall = false;
+        SynchronizationContext.SetSynchronizationContext(new Verwerfer());
+        try
+        {
+            using var app = new TrayKontext([]);
+            Assert.Equal(2, app.Dienste.Count);
+            // Der Takt frischt den Tray alle 2 s auf
+            for (var i = 0; i < 30; i++) { Application.DoEvents(); Thread.Sleep(100); }
+        }
+        finally
+        {
+            SynchronizationContext.SetSynchronizationContext(vorher); WindowsFormsSynchronizationContext.AutoInstall = true;
+            GeheimSpeicher.Entfernen(a); GeheimSpeicher.Entfernen(b);
+        }
+    }
+
+    [Fact]
     public void FalscheRegistryTypenUndErlaubteAdressen()
     {
         // Text: REG_MULTI_SZ zusammengesetzt, DWORD als Zahl, Binärwert fällt auf den Standard

@@ -359,10 +359,10 @@ internal sealed class TrayKontext : ApplicationContext
             return $"{z.Name}: {z.Text}{art}{restTage}{bis}";
         }));
         var titel = $"{Texte.ProduktName} {AppVersion}\n{text}";
-        // NotifyIcon.Text accepts at most 127 characters, and Windows Forms throws above that.
-        // Longer text is cut to 124 characters plus "…", for example a 200-character status
-        // becomes 125 characters.
-        _symbol.Text = titel.Length > 127 ? titel[..124] + "…" : titel;
+        // NotifyIcon.Text accepts at most 63 characters in .NET Framework 4.8, and Windows Forms
+        // throws above that. Longer text is cut to 60 characters plus "…", for example a
+        // 200-character status becomes 61 characters.
+        _symbol.Text = titel.Length > 63 ? titel[..60] + "…" : titel;
     }
 
     private void AutostartAbgleichen()
