@@ -8,8 +8,18 @@ using Xunit;
 
 namespace Pelvevel.Bruecke.Tests;
 
-/// <summary>Verwirft alles, was der Tray-Kontext auf die Oberfläche legt (sonst öffnet sich die Ersteinrichtung modal).</summary>
-internal sealed class Verwerfer : SynchronizationContext { public override void Post(SendOrPostCallback d, object? state) { } }
+/// <summary>Verwirft bis Dispose alles, was der Tray-Kontext auf die Oberfläche legt (sonst öffnet sich die Ersteinrichtung modal).</summary>
+internal sealed class Verwerfer : SynchronizationContext, IDisposable
+{
+    private readonly SynchronizationContext? _vorher = Current;
+
+    // Mono setzt sonst beim ersten Steuerelement seinen eigenen Kontext an die Stelle des Verwerfers
+    public Verwerfer() { WindowsFormsSynchronizationContext.AutoInstall = false; SetSynchronizationContext(this); }
+
+    public override void Post(SendOrPostCallback d, object? state) { }
+
+    public void Dispose() { SetSynchronizationContext(_vorher); WindowsFormsSynchronizationContext.AutoInstall = true; }
+}
 
 public class ProgrammTests : IDisposable
 {
@@ -141,11 +151,7 @@ public class ProgrammTests : IDisposable
         // Keine gespeicherte Kopplung startet (fremde Tests könnten welche hinterlassen haben)
         Setze(Hkcu, Policy, "AllowedBaseUrls", new[] { "https://niemand.example" }, RegistryValueKind.MultiString);
         Setze(Hkcu, Policy + @"\Print\angebot", "Mode", "drucken_und_speichern");
-        // Mono setzt sonst beim ersten Steuerelement seinen eigenen Kontext an die Stelle des Verwerfers
-        var vorher = SynchronizationContext.Current;
-        WindowsFormsSynchronizationContext.AutoInstall = false;
-        SynchronizationContext.SetSynchronizationContext(new Verwerfer());
-        try
+        using (new Verwerfer())
         {
             using var app = new TrayKontext([]);
             Assert.Empty(app.Dienste);
@@ -186,7 +192,6 @@ public class ProgrammTests : IDisposable
             Assert.Contains(Alle(info), c => c.Text.Contains(Texte.T("Keine Kopplung", "No pairing")));
             Assert.Contains(Alle(info).OfType<TextBox>(), t => t.Text == Texte.Gruppiert(app.MaschinenIdAnzeige));
         }
-        finally { SynchronizationContext.SetSynchronizationContext(vorher); WindowsFormsSynchronizationContext.AutoInstall = true; }
     }
 
     [Fact]
@@ -197,21 +202,15 @@ public class ProgrammTests : IDisposable
         var b = new Kopplung("https://localhost:19", "2", "Lager hinten", "y");
         GeheimSpeicher.Speichern(a);
         GeheimSpeicher.Speichern(b);
-        var vorher = SynchronizationContext.Current;
-        WindowsFormsSynchronizationContext.AutoInstall = false;
-        SynchronizationContext.SetSynchronizationContext(new Verwerfer());
         try
         {
+            using var verwerfer = new Verwerfer();
             using var app = new TrayKontext([]);
             Assert.Equal(2, app.Dienste.Count);
             // Der Takt frischt den Tray alle 2 s auf
             for (var i = 0; i < 30; i++) { Application.DoEvents(); Thread.Sleep(100); }
         }
-        finally
-        {
-            SynchronizationContext.SetSynchronizationContext(vorher); WindowsFormsSynchronizationContext.AutoInstall = true;
-            GeheimSpeicher.Entfernen(a); GeheimSpeicher.Entfernen(b);
-        }
+        finally { GeheimSpeicher.Entfernen(a); GeheimSpeicher.Entfernen(b); }
     }
 
     [Fact]
