@@ -199,6 +199,19 @@ public sealed class AuftragTests : IDisposable
     }
 
     [Fact]
+    public async Task NieErreichterServerGiltNichtAlsKontakt()
+    {
+        // Jeder Aufruf scheitert: der Long-Poll kommt nie zurück, also gibt es keinen Kontakt zum Server
+        var k = new Kopplung("http://127.0.0.1:1", "9", "PC", "geheim");
+        var lizenz = new LizenzDienst(Http, new Uri(_lizenzserver.Adresse), new Pruefer([], testErlaubt: true), new LizenzDatei(), "m", "1.0.0");
+        _dienst = new Brueckendienst(k, new HttpClient(new Antworter((_, _) => throw new HttpRequestException("weg"))), lizenz, "1.0.0", "m");
+        _dienst.Starten();
+        await Task.Delay(2000);
+        Assert.NotNull(_dienst.Lizenz);
+        Assert.Null(_dienst.Zustand.LetzteAktivitaet);
+    }
+
+    [Fact]
     public void ScanWirdStufenweiseVerkleinert()
     {
         var rauschen = new Random(1);

@@ -207,8 +207,15 @@ public class ProgrammTests : IDisposable
             using var verwerfer = new Verwerfer();
             using var app = new TrayKontext([]);
             Assert.Equal(2, app.Dienste.Count);
+            // Die Einstellungen zeichnen die Kopplungen ebenfalls alle 2 s neu; die Auswahl bleibt dabei stehen
+            using var dialog = new EinstellungenDialog(app, 0);
+            dialog.Show();
+            var liste = Alle(dialog).OfType<ListView>().Single();
+            liste.Items[1].Selected = true;
+            var gewaehlt = liste.Items[1].Tag;
             // Der Takt frischt den Tray alle 2 s auf
             for (var i = 0; i < 30; i++) { Application.DoEvents(); Thread.Sleep(100); }
+            Assert.Same(gewaehlt, liste.SelectedItems.Cast<ListViewItem>().Single().Tag);
         }
         finally { GeheimSpeicher.Entfernen(a); GeheimSpeicher.Entfernen(b); }
     }

@@ -178,7 +178,10 @@ public sealed class Brueckendienst
                     continue;
                 }
 
-                // Reaching this point counts as contact with the server for the freshness test in
+                // Long poll: returns when a job arrives or after the server's own waiting time.
+                var gemeldet = _faehigkeitenStand;
+                var warten = await _odoo.WartenAsync(gemeldet, ct);
+                // A poll that returned counts as contact with the server for the freshness test in
                 // Zustand.
                 _letzterErfolg = DateTime.UtcNow;
                 // After a disconnect was reported, log how long it lasted and send the device info
@@ -191,9 +194,6 @@ public sealed class Brueckendienst
                     // Geräteinfo nach der Wiederverbindung erneut melden
                     _erkennung = GeraeteInfoImHintergrund(ct);
                 }
-                // Long poll: returns when a job arrives or after the server's own waiting time.
-                var gemeldet = _faehigkeitenStand;
-                var warten = await _odoo.WartenAsync(gemeldet, ct);
                 // The server's poll delay (0..60 s, clamped by OdooKlient) is kept between 2 and
                 // 30 s for the freshness test; for example 45 becomes 30.
                 _takt = Math.Clamp(warten.NaechsterAufrufIn, 2, 30);

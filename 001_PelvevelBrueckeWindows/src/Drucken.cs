@@ -157,6 +157,8 @@ public static class Drucken
             DestinationWidth = breite,
             BackgroundColor = global::Windows.UI.Color.FromArgb( 255, 255, 255, 255 ),
         } ).AsTask().GetAwaiter().GetResult();
+        // Das Rendern lässt den Stream an seinem Ende stehen; gelesen wird ab dem Anfang.
+        ram.Seek( 0 );
         using var stream = ram.AsStreamForRead();
         using var roh = new Bitmap( stream );
         // Redrawing into a 24-bit image without alpha takes the transparency out of the bitmap.

@@ -230,11 +230,11 @@ public static class Kopplungsablauf
         if (Konfiguration.AutoKopplung.Inhalt && !Terminalserver)
             lauscher = WegA.LauschenAsync(start.Code, lokalToken, norm, portEnde.Token);
 
-        TrayKontext.Oeffnen(klient.KoppelLink(start.Code));
-        status(Texte.T($"Bitte im Browser bestätigen. Code: {start.Code}", $"Please confirm in the browser. Code: {start.Code}"));
-
         try
         {
+            TrayKontext.Oeffnen(klient.KoppelLink(start.Code));
+            status(Texte.T($"Bitte im Browser bestätigen. Code: {start.Code}", $"Please confirm in the browser. Code: {start.Code}"));
+
             var bis = DateTime.UtcNow.AddSeconds(start.ExpiresIn);
             while (DateTime.UtcNow < bis)
             {

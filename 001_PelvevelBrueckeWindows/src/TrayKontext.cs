@@ -165,7 +165,7 @@ internal sealed class TrayKontext : ApplicationContext
         _updateEintrag.Font = new Font(m.Font, FontStyle.Bold);
         m.Items.Add(_updateEintrag);
         m.Items.Add(Texte.T("Einstellungen", "Settings"), null, (_, _) => EinstellungenZeigen()).Font = new Font(m.Font, FontStyle.Bold);
-        m.Items.Add(Texte.T("Info", "About"), null, (_, _) => new Oberflaeche.InfoDialog(this).ShowDialog());
+        m.Items.Add(Texte.T("Info", "About"), null, (_, _) => { using var info = new Oberflaeche.InfoDialog(this); info.ShowDialog(); });
         m.Items.Add(Texte.T("Lizenzseite öffnen", "Open licence page"), null, (_, _) => Oeffnen(LizenzseiteAllgemein));
         m.Items.Add(Texte.T("Lizenz jetzt prüfen", "Check licence now"), null, (_, _) =>
         {

@@ -36,7 +36,7 @@ namespace Windows.Data.Pdf
 
         public Size Size { get; }
 
-        /// <summary>Schreibt das Bild als PNG in <paramref name="ziel"/> und stellt den Stream auf dessen Anfang.</summary>
+        /// <summary>Schreibt das Bild als PNG in <paramref name="ziel"/>; der Stream steht danach an seinem Ende.</summary>
         public IAsyncAction RenderToStreamAsync( IRandomAccessStream ziel, PdfPageRenderOptions optionen ) => new Vorgang<object>( _ =>
         {
             int breite = (int)optionen.DestinationWidth;
@@ -45,10 +45,7 @@ namespace Windows.Data.Pdf
             using var bild = new Bitmap( breite, hoehe );
             using (var g = Graphics.FromImage( bild ))
                 g.Clear( System.Drawing.Color.FromArgb( farbe.A, farbe.R, farbe.G, farbe.B ) );
-            var daten = ((InMemoryRandomAccessStream)ziel).Daten;
-            long anfang = daten.Position;
-            bild.Save( daten, ImageFormat.Png );
-            daten.Position = anfang;
+            bild.Save( ((InMemoryRandomAccessStream)ziel).Daten, ImageFormat.Png );
             return null;
         } );
 

@@ -45,6 +45,10 @@ namespace System.IO
     public static class WindowsRuntimeStreamExtensions
     {
         /// <summary>Liest ab der aktuellen Position des WinRT-Streams.</summary>
-        public static Stream AsStreamForRead( this IRandomAccessStream stream ) => ((InMemoryRandomAccessStream)stream).Daten;
+        public static Stream AsStreamForRead( this IRandomAccessStream stream )
+        {
+            var daten = ((InMemoryRandomAccessStream)stream).Daten;
+            return new MemoryStream( daten.GetBuffer(), (int)daten.Position, (int)(daten.Length - daten.Position), false );
+        }
     }
 }

@@ -37,8 +37,9 @@ internal sealed class EinstellungenDialog : Form
         liste.Columns.Add(Texte.T("Lizenz gültig bis", "Licence valid until"), 140);
         void Zeichnen()
         {
-            // The list is rebuilt from scratch on every tick. This drops the selection every 2 s,
-            // so Unpair and Licence ID act only on an item selected since the last redraw.
+            // The list is rebuilt from scratch on every tick; the selected pairing is selected again,
+            // so Unpair and Licence ID still act on it.
+            var gewaehlt = liste.SelectedItems.Count > 0 ? liste.SelectedItems[0].Tag : null;
             liste.Items.Clear();
             foreach (var d in app.Dienste)
             {
@@ -47,7 +48,7 @@ internal sealed class EinstellungenDialog : Form
                     ? datum.ToString(Texte.Deutsch ? "dd.MM.yyyy" : "dd/MM/yyyy")
                       + (z.LizenzArt == "demo" ? Texte.T(" (Demo)", " (demo)") : "")
                     : "–";
-                liste.Items.Add(new ListViewItem([z.Name, z.Base, z.Text, bis]) { Tag = d });
+                liste.Items.Add(new ListViewItem([z.Name, z.Base, z.Text, bis]) { Tag = d }).Selected = d == gewaehlt;
             }
         }
         Zeichnen();
@@ -64,7 +65,7 @@ internal sealed class EinstellungenDialog : Form
             Text = Texte.T("Hinzufügen …", "Add …"), AutoSize = true,
             Enabled = Konfiguration.WeitereServer.Inhalt || app.Dienste.Count == 0,
         };
-        koppeln.Click += (_, _) => { new EinrichtungDialog(app, false).ShowDialog(); Zeichnen(); };
+        koppeln.Click += (_, _) => { using (var einrichtung = new EinrichtungDialog(app, false)) einrichtung.ShowDialog(); Zeichnen(); };
         var trennen = new Button { Text = Texte.T("Trennen", "Unpair"), AutoSize = true };
         trennen.Click += async (_, _) =>
         {

@@ -120,7 +120,8 @@ public static class Symbol
     public static Image Logo()
     {
         // Suffix match as above; First throws if no embedded name ends with pelvevel-logo.png.
-        using var stream = System.Reflection.Assembly.GetExecutingAssembly()
+        // The stream stays open: an image from Image.FromStream reads from it for as long as it lives.
+        var stream = System.Reflection.Assembly.GetExecutingAssembly()
             .GetManifestResourceStream(
                 System.Reflection.Assembly.GetExecutingAssembly()
                     .GetManifestResourceNames()
