@@ -38,13 +38,15 @@ public sealed class AuftragTests : IDisposable
 
     private static void Setzen(string unter, string name, object wert) => Konfiguration.Setzen(name, wert, unter);
 
+    /// <summary>Der Lizenzdienst der Tests, am Lizenzserver-Stand-in.</summary>
+    private LizenzDienst Lizenzdienst() => new(Http, new Uri(_lizenzserver.Adresse), new Pruefer([], testErlaubt: true), new LizenzDatei(), "m", "1.0.0");
+
     /// <summary>Koppelt mit dem Stand-in und startet den Dienst, wie TrayKontext.DienstStarten.</summary>
     private async Task<Brueckendienst> Starten()
     {
         var f = await new OdooKlient(Http, _odoo.Adresse).KopplungFirmaAsync("PC", "1.0.0", "", "R", CancellationToken.None);
         var k = new Kopplung(_odoo.Adresse, f.GeraetId, f.GeraetName, f.GeraetSecret);
-        var lizenz = new LizenzDienst(Http, new Uri(_lizenzserver.Adresse), new Pruefer([], testErlaubt: true), new LizenzDatei(), "m", "1.0.0");
-        _dienst = new Brueckendienst(k, Http, lizenz, "1.0.0", new string('a', 32));
+        _dienst = new Brueckendienst(k, Http, Lizenzdienst(), "1.0.0", new string('a', 32));
         _dienst.Starten();
         return _dienst;
     }
@@ -187,8 +189,7 @@ public sealed class AuftragTests : IDisposable
             return new HttpResponseMessage(HttpStatusCode.OK) { Content = new StringContent(antwort.ToJsonString()) };
         });
         var k = new Kopplung("http://127.0.0.1:1", "9", "PC", "geheim");
-        var lizenz = new LizenzDienst(Http, new Uri(_lizenzserver.Adresse), new Pruefer([], testErlaubt: true), new LizenzDatei(), "m", "1.0.0");
-        _dienst = new Brueckendienst(k, new HttpClient(handler), lizenz, "1.0.0", "m");
+        _dienst = new Brueckendienst(k, new HttpClient(handler), Lizenzdienst(), "1.0.0", "m");
         _dienst.Starten();
         await Task.Delay(4000);
         lock (pfade)
@@ -203,8 +204,7 @@ public sealed class AuftragTests : IDisposable
     {
         // Jeder Aufruf scheitert: der Long-Poll kommt nie zurück, also gibt es keinen Kontakt zum Server
         var k = new Kopplung("http://127.0.0.1:1", "9", "PC", "geheim");
-        var lizenz = new LizenzDienst(Http, new Uri(_lizenzserver.Adresse), new Pruefer([], testErlaubt: true), new LizenzDatei(), "m", "1.0.0");
-        _dienst = new Brueckendienst(k, new HttpClient(new Antworter((_, _) => throw new HttpRequestException("weg"))), lizenz, "1.0.0", "m");
+        _dienst = new Brueckendienst(k, new HttpClient(new Antworter((_, _) => throw new HttpRequestException("weg"))), Lizenzdienst(), "1.0.0", "m");
         _dienst.Starten();
         await Task.Delay(2000);
         Assert.NotNull(_dienst.Lizenz);
