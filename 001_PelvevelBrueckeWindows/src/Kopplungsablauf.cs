@@ -38,7 +38,7 @@ public static class Kopplungsablauf
         return norm;
     }
 
-    private static class WegA
+    private static class LokalerHelfer
     {
         /// <summary>Lauscht auf einem freien lokalen Port, bis der richtige Code kommt, fünf Fehlversuche erreicht sind oder die Zeit um ist.</summary>
         public static async Task LauschenAsync(string code, string lokalToken, string origin, CancellationToken ct)
@@ -55,7 +55,7 @@ public static class Kopplungsablauf
             if (listener is null) { Protokoll.Info("Weg A: kein freier Port"); return; }
             // Stopping the listener on cancellation also ends a pending accept, which then
             // surfaces as one of the exceptions caught below.
-            using var _reg = ct.Register(listener.Stop);
+            using var abmeldung = ct.Register(listener.Stop);
             Protokoll.Info($"Weg A: lausche auf 127.0.0.1:{port}");
             int fehlversuche = 0;
             try
@@ -64,13 +64,13 @@ public static class Kopplungsablauf
                 {
                     TcpClient tcp = await listener.AcceptTcpClientAsync(ct);
                     using (tcp)
-                    using (var flacheCt = CancellationTokenSource.CreateLinkedTokenSource(ct))
+                    using (var frist = CancellationTokenSource.CreateLinkedTokenSource(ct))
                     {
                         // Each connection gets three seconds, so one slow client cannot hold the
                         // single accept loop until the pairing expires.
-                        flacheCt.CancelAfter(3000);
+                        frist.CancelAfter(3000);
                         string was;
-                        try { was = await AnfrageAsync(tcp.GetStream(), port, code, lokalToken, origin, flacheCt.Token); }
+                        try { was = await AnfrageAsync(tcp.GetStream(), port, code, lokalToken, origin, frist.Token); }
                         catch (Exception) when (!ct.IsCancellationRequested) { was = "abbruch"; }
                         // Only a wrong code counts toward the five-attempt limit; preflights,
                         // pings, refusals and timeouts do not.
@@ -115,39 +115,39 @@ public static class Kopplungsablauf
         {
             string Kopf(string name) => kopf.Skip(1).Select(z => z.Split(':', 2)).Where(p => p.Length == 2 && p[0].Trim().Equals(name, StringComparison.OrdinalIgnoreCase))
                 .Select(p => p[1].Trim()).FirstOrDefault() ?? "";
-            var first = kopf[0].Split(' ');
-            var theO = Kopf("Origin");
-            var theH = Kopf("Host");
-            bool hostOk = theH == $"127.0.0.1:{port}";                // gegen Rebinding
+            var anfrageZeile = kopf[0].Split(' ');
+            var ursprung = Kopf("Origin");
+            var host = Kopf("Host");
+            bool hostOk = host == $"127.0.0.1:{port}";                // gegen Rebinding
             // erlaubt wird das GEKOPPELTE Ziel — nicht jeder /odoo/-Ordner irgendwo.
-            bool theZiel = Adresse.Normalisieren(theO, OdooKlient.HttpErlaubt) == origin;
-            var cors = theZiel
-                ? "Access-Control-Allow-Origin: " + theO + "\r\nAccess-Control-Allow-Private-Network: true\r\nVary: Origin\r\n"
+            bool ursprungOk = Adresse.Normalisieren(ursprung, OdooKlient.HttpErlaubt) == origin;
+            var cors = ursprungOk
+                ? "Access-Control-Allow-Origin: " + ursprung + "\r\nAccess-Control-Allow-Private-Network: true\r\nVary: Origin\r\n"
                 : "";
 
-            async Task Antwort(int st, string text, string json = "")
+            async Task Antwort(int status, string text, string json = "")
             {
                 var b = Encoding.UTF8.GetBytes(json);
-                var head = $"HTTP/1.1 {st} {text}\r\n{cors}Content-Type: application/json\r\nContent-Length: {b.Length}\r\nCache-Control: no-store\r\nConnection: close\r\n\r\n";
+                var head = $"HTTP/1.1 {status} {text}\r\n{cors}Content-Type: application/json\r\nContent-Length: {b.Length}\r\nCache-Control: no-store\r\nConnection: close\r\n\r\n";
                 await s.WriteAsync(Encoding.ASCII.GetBytes(head), default);
                 await s.WriteAsync(b, default);
             }
 
             // Every other route requires a valid request line, the expected Host and the paired
             // origin.
-            if (first.Length < 2 || !hostOk || !theZiel) { await Antwort(403, "Forbidden"); return "verboten"; }
-            if (first[0] == "OPTIONS")
+            if (anfrageZeile.Length < 2 || !hostOk || !ursprungOk) { await Antwort(403, "Forbidden"); return "verboten"; }
+            if (anfrageZeile[0] == "OPTIONS")
             {
                 cors += "Access-Control-Allow-Methods: GET, POST\r\nAccess-Control-Allow-Headers: Content-Type\r\nAccess-Control-Max-Age: 60\r\n";
                 await Antwort(204, "No Content");
                 return "preflight";
             }
-            if (first[0] == "GET" && first[1] == "/hb/v1/ping")
+            if (anfrageZeile[0] == "GET" && anfrageZeile[1] == "/hb/v1/ping")
             {
                 await Antwort(200, "OK", "{\"app\":\"hb\",\"proto\":1}");
                 return "ping";
             }
-            if (first[0] == "POST" && first[1] == "/hb/v1/koppeln")
+            if (anfrageZeile[0] == "POST" && anfrageZeile[1] == "/hb/v1/koppeln")
             {
                 string? erhalten = null;
                 try { erhalten = JsonNode.Parse(body)?["code"]?.GetValue<string>(); } catch { /* kein JSON */ }
@@ -228,7 +228,7 @@ public static class Kopplungsablauf
         // The local listener is skipped on remote-desktop sessions, where loopback may be shared
         // by several users.
         if (Konfiguration.AutoKopplung.Inhalt && !Terminalserver)
-            lauscher = WegA.LauschenAsync(start.Code, lokalToken, norm, portEnde.Token);
+            lauscher = LokalerHelfer.LauschenAsync(start.Code, lokalToken, norm, portEnde.Token);
 
         try
         {
