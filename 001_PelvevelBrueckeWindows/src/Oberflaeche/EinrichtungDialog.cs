@@ -218,27 +218,26 @@ internal sealed class InfoDialog : Form
             Font = new Font(Font, FontStyle.Bold),
             Margin = new Padding(3, 12, 3, 3)
         });
-        var zustaendE = new StringBuilder();
+        var zustaende = new StringBuilder();
         // With no paired service, this single line explains why no licence is listed.
-        if (app.Dienste.Count == 0) zustaendE.AppendLine(Texte.T("Keine Kopplung – keine Lizenz geprüft.", "No pairing – no licence checked."));
+        if (app.Dienste.Count == 0) zustaende.AppendLine(Texte.T("Keine Kopplung – keine Lizenz geprüft.", "No pairing – no licence checked."));
         foreach (var dienst in app.Dienste)
         {
             var z = dienst.Zustand;
-            var ld = dienst.Lizenz?.Claims;
             // A missing licence status is reported with the same text as "lizenz_fehlt". Only the
             // exact value "ok" counts as valid.
-            zustaendE.AppendLine($"{z.Name} ({new Uri(z.Base).Host}): {(z.LizenzStatus == "ok" ? Texte.T("gültig", "valid") : Texte.Fehlertext(z.LizenzStatus ?? "lizenz_fehlt"))}");
-            if (ld is { } claims)
+            zustaende.AppendLine($"{z.Name} ({new Uri(z.Base).Host}): {(z.LizenzStatus == "ok" ? Texte.T("gültig", "valid") : Texte.Fehlertext(z.LizenzStatus ?? "lizenz_fehlt"))}");
+            if (dienst.Lizenz?.Claims is { } claims)
             {
                 var ende = Texte.LetzterTag(claims.GetProperty("gueltig_bis").GetInt64());
                 // Only the last five characters of the licence ID are shown. For example, an ID
                 // ending "…7K2QX" shows as "…7K2QX".
-                zustaendE.AppendLine("  " + Texte.T("Lizenz", "Licence") + $" …{claims.GetProperty("lizenz_id").GetString()![^5..]}, {claims.GetProperty("produkt").GetString()}, "
+                zustaende.AppendLine("  " + Texte.T("Lizenz", "Licence") + $" …{claims.GetProperty("lizenz_id").GetString()![^5..]}, {claims.GetProperty("produkt").GetString()}, "
                                     + Texte.T("gültig bis", "valid until") + $" {ende:d}, " + Texte.T("Geräte", "devices") + $" {claims.GetProperty("geraete_grenze").GetInt64()}"
                                     + (z.LizenzArt == "demo" ? Texte.T($", Demo – noch {z.TageRest} Tage", $", demo – {z.TageRest} days left") : ""));
             }
         }
-        panel.Controls.Add(new Label { Text = zustaendE.ToString(), AutoSize = true, MaximumSize = new Size(560, 0) });
+        panel.Controls.Add(new Label { Text = zustaende.ToString(), AutoSize = true, MaximumSize = new Size(560, 0) });
         // Both machine-related statuses share one warning text, and it is shown once even if
         // several services report it.
         if (app.Dienste.Any(d => d.Zustand.LizenzStatus is "maschine_falsch" or "maschine_nicht_lizenziert"))
@@ -281,13 +280,13 @@ internal sealed class InfoDialog : Form
         panel.Controls.Add(Gestaltung.Hinweis(Texte.T("Die App sendet nur zur Lizenzprüfung Lizenz-ID, Odoo-Adresse, Geräte-ID, Maschinen-ID, Version und Betriebssystem an Pelvevel, nie Dokumentinhalte.",
             "Only for licence checks the app sends licence ID, Odoo address, device ID, machine ID, version and operating system to Pelvevel – never document contents.")));
 
-        var usered = new FlowLayoutPanel { AutoSize = true, Margin = new Padding(3, 12, 3, 3) };
+        var schaltflaechen = new FlowLayoutPanel { AutoSize = true, Margin = new Padding(3, 12, 3, 3) };
         var kopie = new Button { Text = Texte.T("Lizenz kopieren", "Copy licence"), AutoSize = true };
         kopie.Click += (_, _) => Clipboard.SetText(LizenzText(app));
         // The OK result, together with AcceptButton, makes Enter close the dialog.
         var schliessen = new Button { Text = Texte.T("Schließen", "Close"), AutoSize = true, DialogResult = DialogResult.OK };
-        usered.Controls.AddRange([kopie, schliessen]);
-        panel.Controls.Add(usered);
+        schaltflaechen.Controls.AddRange([kopie, schliessen]);
+        panel.Controls.Add(schaltflaechen);
         Controls.Add(panel);
         AcceptButton = schliessen;
     }
@@ -310,9 +309,9 @@ internal sealed class InfoDialog : Form
         foreach (var dienst in app.Dienste)
         {
             zeilen.Append($"Odoo: {dienst.Kopplung.Base}, Status: {dienst.Zustand.LizenzStatus}");
-            if (dienst.Lizenz?.Claims is { } ld)
-                zeilen.Append($", Lizenz-ID: {ld.GetProperty("lizenz_id").GetString()}, Produkt: {ld.GetProperty("produkt").GetString()}, "
-                             + $"gültig bis: {Texte.LetzterTag(ld.GetProperty("gueltig_bis").GetInt64()):yyyy-MM-dd}, Geräte: {ld.GetProperty("geraete_grenze").GetInt64()}");
+            if (dienst.Lizenz?.Claims is { } claims)
+                zeilen.Append($", Lizenz-ID: {claims.GetProperty("lizenz_id").GetString()}, Produkt: {claims.GetProperty("produkt").GetString()}, "
+                             + $"gültig bis: {Texte.LetzterTag(claims.GetProperty("gueltig_bis").GetInt64()):yyyy-MM-dd}, Geräte: {claims.GetProperty("geraete_grenze").GetInt64()}");
             zeilen.AppendLine();
         }
         return zeilen.ToString();
