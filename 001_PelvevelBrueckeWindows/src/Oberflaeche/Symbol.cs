@@ -68,11 +68,11 @@ public static class Symbol
             }
 
             // The badge radius is a quarter of the size, centred so the disc touches the right and
-            // bottom edges. At 32: mit 8, centre 24/24, disc 16..32, ring 1.92, dot radius 6.08,
+            // bottom edges. At 32: radius 8, centre 24/24, disc 16..32, ring 1.92, dot radius 6.08,
             // cross from 20 to 28.
-            float mit = groesse * 0.25f;
-            float cx = groesse - mit;
-            float cy = groesse - mit;
+            float radius = groesse * 0.25f;
+            float cx = groesse - radius;
+            float cy = groesse - radius;
             float rand = Math.Max(1f, groesse * 0.06f);
 
             var abzeichenFarbe = hoch ? SystemColors.WindowText
@@ -83,13 +83,13 @@ public static class Symbol
             // The backing disc goes down first so the dot or cross stands on a plain ground
             // instead of the logo.
             using (var halter = new SolidBrush(abzeichenHinter))
-                g.FillEllipse(halter, cx - mit, cy - mit, 2 * mit, 2 * mit);
+                g.FillEllipse(halter, cx - radius, cy - radius, 2 * radius, 2 * radius);
 
             if (verbunden)
             {
-                using var haken = new SolidBrush(abzeichenFarbe);
-                g.FillEllipse(haken, cx - mit + rand, cy - mit + rand,
-                    2 * (mit - rand), 2 * (mit - rand));
+                using var punkt = new SolidBrush(abzeichenFarbe);
+                g.FillEllipse(punkt, cx - radius + rand, cy - radius + rand,
+                    2 * (radius - rand), 2 * (radius - rand));
             }
             else
             {
@@ -101,7 +101,7 @@ public static class Symbol
                     StartCap = System.Drawing.Drawing2D.LineCap.Round,
                     EndCap = System.Drawing.Drawing2D.LineCap.Round,
                 };
-                float laenge = mit * 0.5f;
+                float laenge = radius * 0.5f;
                 g.DrawLine(kreuz, cx - laenge, cy - laenge,
                     cx + laenge, cy + laenge);
                 g.DrawLine(kreuz, cx - laenge, cy + laenge,
