@@ -83,13 +83,12 @@ internal sealed class Aktualisierung
                 ? u.Code : (ex is OdooFehler o ? o.Code : ex.GetType().Name))); }
         // Belegte Angebote gehen vor (Hersteller-URL auf einem Dienst darf kein anderes Update maskieren),
         // sonst die höchste Version; Ties → deterministisch nach Reihenfolge der Dienste (stabile Anzeige).
-        var wahl = angebote
+        var angebot = angebote
             .OrderByDescending(a => a.Hersteller)
             .ThenByDescending(a => a.Version, Comparer<string>.Create(
                 (x, y) => Versionen.Neuer(x, y) ? 1 : Versionen.Neuer(y, x) ? -1 : 0))
             .FirstOrDefault();
-        if (wahl is null) return;
-        var angebot = wahl;
+        if (angebot is null) return;
         // Gefunden fires only when version or manufacturer proof differs from the last offer, not
         // on every daily check.
         var neu = Verfuegbar?.Version != angebot.Version || Verfuegbar?.Hersteller != angebot.Hersteller;

@@ -88,9 +88,8 @@ public static class GeheimSpeicher
             string json = JsonSerializer.Serialize( new Kopf( k.Base, k.GeraetId, name ), optionen );
             if (json.Length <= CredentialCommentLen || name.Length == 0)
                 return json;
-            string getrimmt = name;
             int ueberlauf = Math.Max( 1, Math.Min( name.Length, json.Length - CredentialCommentLen ) );
-            name = getrimmt[..^ueberlauf];
+            name = name[..^ueberlauf];
         }
     }
 
