@@ -49,7 +49,7 @@ public sealed class Brueckendienst
     /// Fordert die Oberfläche auf, die Lizenzseite (Adresse, Status) zu öffnen.
     public event Action<string, string?>? LizenzseiteOeffnen;
 
-    public Brueckendienst(Kopplung k, System.Net.Http.HttpClient http, Kern.Lizenz.LizenzDienst lizenz, string appVersion, string maschinenId)
+    public Brueckendienst(Kopplung k, HttpClient http, Kern.Lizenz.LizenzDienst lizenz, string appVersion, string maschinenId)
     {
         Kopplung = k; _lizenz = lizenz; _appVersion = appVersion; _maschinenId = maschinenId;
         _odoo = new OdooKlient(http, k.Base, k);
@@ -77,7 +77,7 @@ public sealed class Brueckendienst
     }
 
     public Kern.Lizenz.LizenzZustand? Lizenz => _lizenzZustand;
-    public Pelvevel.Bruecke.Kern.Odoo.OdooKlient Odoo => _odoo;
+    public OdooKlient Odoo => _odoo;
     /// Läuft gerade ein Auftrag oder ein Warten auf den Server?
     public bool Beschaeftigt => _auftragLaeuft || _wartenLaeuft;
 
@@ -316,11 +316,11 @@ public sealed class Brueckendienst
 
     private async Task ScanAsync(Auftrag a, CancellationToken ct)
     {
-        var e = await Scannen.AusfuehrenAsync(a.Scanner, a.Duplex == true, a.Farbe, 300, ct, a.Quelle);
+        var scan = await Scannen.AusfuehrenAsync(a.Scanner, a.Duplex == true, a.Farbe, 300, ct, a.Quelle);
         try
         {
             // Über der Grenze wird Stufe für Stufe verkleinert.
-            var pdf = e.Pdf.Length > ScanGrenze ? Scannen.Verkleinern(e, ScanGrenze) : e.Pdf;
+            var pdf = scan.Pdf.Length > ScanGrenze ? Scannen.Verkleinern(scan, ScanGrenze) : scan.Pdf;
             var nurLokal = Konfiguration.ScanNurLokal.Inhalt;
             var name = Dateiname.Bereinigen(a.Dateiname, a.Formular, DateTime.Now);
             var gespeichert = false;
@@ -330,16 +330,16 @@ public sealed class Brueckendienst
                 Ablage.Speichern(pdf, ordner, false, name, a.Formular, ".pdf");
                 // Einzelseiten als JPEG daneben: name_1.jpg, name_2.jpg …
                 if (Konfiguration.ScanEinzelseiten.Inhalt)
-                    for (var i = 0; i < e.Einzelbilder.Count; i++)
-                        Ablage.Speichern(File.ReadAllBytes(e.Einzelbilder[i]), ordner, false, $"{name}_{i + 1}", a.Formular, ".jpg");
+                    for (var i = 0; i < scan.Einzelbilder.Count; i++)
+                        Ablage.Speichern(File.ReadAllBytes(scan.Einzelbilder[i]), ordner, false, $"{name}_{i + 1}", a.Formular, ".jpg");
                 gespeichert = true;
             }
             if (!nurLokal)
                 await _odoo.DateiAsync(a, pdf, name + ".pdf", "application/pdf", ct);
-            await FertigMeldenAsync(a, null, e.Seiten, gespeichert, ct);
-            Protokoll.Info($"Auftrag {a.JobId}: gescannt, {e.Seiten} Seite(n){(nurLokal ? ", nur lokal" : "")}");
+            await FertigMeldenAsync(a, null, scan.Seiten, gespeichert, ct);
+            Protokoll.Info($"Auftrag {a.JobId}: gescannt, {scan.Seiten} Seite(n){(nurLokal ? ", nur lokal" : "")}");
         }
-        finally { Scannen.Aufraeumen(e.Einzelbilder); }
+        finally { Scannen.Aufraeumen(scan.Einzelbilder); }
     }
 
     private async Task SicherMeldenAsync(Auftrag a, string state, string code, string? detail, int? seiten, bool gespeichert, CancellationToken ct)
