@@ -43,9 +43,9 @@ public static class Drucken
         einstellungen.Collate = true;
         // A null duplex leaves the driver's default unchanged. True only takes effect if the
         // printer can duplex, and false always forces simplex.
-        if (duplex is bool d && d && einstellungen.CanDuplex)
+        if (duplex == true && einstellungen.CanDuplex)
             einstellungen.Duplex = Duplex.Vertical;
-        else if (duplex is bool n && !n)
+        else if (duplex == false)
             einstellungen.Duplex = Duplex.Simplex;
         // When a file name is given, the job goes to that file through the driver instead of onto
         // paper.
@@ -177,9 +177,9 @@ public static class Drucken
         return bild;
     }
 
-    private static (float breite, float hoehe) Groesse( PdfPage? p )
+    private static (float breite, float hoehe) Groesse( PdfPage p )
         // PageSize ist in 1/96-Zoll angegeben, PrintDocument rechnet in 1/100-Zoll.
-        => ((float)(p!.Size.Width / 96 * 100), (float)(p.Size.Height / 96 * 100));
+        => ((float)(p.Size.Width / 96 * 100), (float)(p.Size.Height / 96 * 100));
 
     /// <summary>Zielrechteck: das Bild in den Rahmen eingepasst, zentriert, nie vergroessert.</summary>
     private static RectangleF Einpassen( SizeF bild, RectangleF rahmen )

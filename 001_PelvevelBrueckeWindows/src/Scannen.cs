@@ -5,7 +5,6 @@ using Windows.Devices.Scanners;
 using Windows.Storage;
 using Pelvevel.Bruecke.Kern;
 using Pelvevel.Bruecke.Kern.Ablage;
-using Protokoll = Pelvevel.Bruecke.Windows.Protokoll;
 
 namespace Pelvevel.Bruecke.Windows;
 
@@ -54,7 +53,7 @@ public static class Scannen
                 {
                     geraete.Add(new Geraet(info.Id, info.Name, false, false, false, Erreichbar: false));
                     gruende[info.Id] = fehler is TimeoutException ? "antwortet nicht (20 s)" :
-                        "" + fehler.GetType().Name + " 0x" + fehler.HResult.ToString("X8");
+                        fehler.GetType().Name + " 0x" + fehler.HResult.ToString("X8");
                 }
             }
         }
