@@ -495,5 +495,5 @@ public sealed class Konfiguration
     /// Names are padded to 28 characters so the values line up; arrays are joined with "; ".
     /// </summary>
     internal static string Zeile<T>(string n, Wert<T> w) =>
-        $"{n,-28} = {(w.Inhalt is string[] l ? string.Join("; ", l) : (object?)w.Inhalt),0}  [{HerkunftText(w.Herkunft)}]";
+        $"{n,-28} = {(w.Inhalt is string[] l ? string.Join("; ", l) : (object?)w.Inhalt)}  [{HerkunftText(w.Herkunft)}]";
 }

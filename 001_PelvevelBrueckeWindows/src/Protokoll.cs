@@ -22,10 +22,10 @@ public static class Protokoll
             try
             {
                 Directory.CreateDirectory(LizenzDatei.Ordner);
-                var groesse = new FileInfo(Datei);
+                var info = new FileInfo(Datei);
                 // Past 5,000,000 bytes the log is moved to protokoll.log.1, replacing the older
                 // copy, so at most two files exist.
-                if (groesse.Exists && groesse.Length > 5_000_000) File.Move(Datei, Datei + ".1", true);
+                if (info.Exists && info.Length > 5_000_000) File.Move(Datei, Datei + ".1", true);
                 File.AppendAllText(Datei, $"{DateTime.Now:yyyy-MM-dd HH:mm:ss} {stufe} {text}{Environment.NewLine}");
             }
             catch (IOException) { }

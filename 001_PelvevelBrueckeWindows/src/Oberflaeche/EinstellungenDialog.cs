@@ -269,9 +269,9 @@ internal static class Testseite
             // From the second line on, text drops to 12 pt with 16 pt spacing; this must come
             // before that line's Tj.
             if (i == 1) stream.Append("/F1 12 Tf 16 TL\n");
-            // Each line is shown with Tj and T* moves to the next line. Text goes through EscApost
+            // Each line is shown with Tj and T* moves to the next line. Text goes through PdfMaskieren
             // so that brackets and backslashes in names cannot end the PDF string early.
-            stream.Append($"({EscApost(zeilen[i])}) Tj T*\n");
+            stream.Append($"({PdfMaskieren(zeilen[i])}) Tj T*\n");
         }
         // Rectangle at 50/50, 495 by 742 points, on the 595x842 A4 MediaBox, which leaves a 50 pt
         // margin on every side.
@@ -313,5 +313,5 @@ internal static class Testseite
     /// Backslash is escaped first; otherwise the backslashes added for the brackets would be
     /// doubled again.
     /// </summary>
-    internal static string EscApost(string s) => s.Replace("\\", "\\\\").Replace("(", "\\(").Replace(")", "\\)");
+    internal static string PdfMaskieren(string s) => s.Replace("\\", "\\\\").Replace("(", "\\(").Replace(")", "\\)");
 }

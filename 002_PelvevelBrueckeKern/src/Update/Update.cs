@@ -115,9 +115,9 @@ public static class UpdateDienst
             File.Delete(tmp);
             throw new UpdateFehler("groesse_falsch", "Größe passt nicht zur signierten Versionsdatei");
         }
-        var prueff = Convert.ToHexString(sha.GetHashAndReset()).ToLowerInvariant();
+        var pruefsumme = Convert.ToHexString(sha.GetHashAndReset()).ToLowerInvariant();
         if (!CryptographicOperations.FixedTimeEquals(
-                System.Text.Encoding.ASCII.GetBytes(prueff), System.Text.Encoding.ASCII.GetBytes(info.Sha256)))
+                System.Text.Encoding.ASCII.GetBytes(pruefsumme), System.Text.Encoding.ASCII.GetBytes(info.Sha256)))
         {
             File.Delete(tmp);
             throw new UpdateFehler("pruefsumme_falsch", "SHA-256 stimmt nicht");
