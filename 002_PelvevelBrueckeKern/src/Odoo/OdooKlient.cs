@@ -183,14 +183,14 @@ public sealed class OdooKlient
     private string ZielPfad(Auftrag a, string anhang)
     {
         // Das Ziel muss zum gekoppelten Server gehören; sonst ginge eine signierte Anfrage an einen fremden Host.
-        var vonDa = new Uri(a.Ziel);
-        var dahin = new Uri(_base);
-        if (!string.Equals(vonDa.Scheme, dahin.Scheme, StringComparison.OrdinalIgnoreCase) ||
-            !string.Equals(vonDa.Authority, dahin.Authority, StringComparison.OrdinalIgnoreCase))
+        var ziel = new Uri(a.Ziel);
+        var basis = new Uri(_base);
+        if (!string.Equals(ziel.Scheme, basis.Scheme, StringComparison.OrdinalIgnoreCase) ||
+            !string.Equals(ziel.Authority, basis.Authority, StringComparison.OrdinalIgnoreCase))
             throw new OdooFehler(HttpStatusCode.BadRequest, "intern", "Ziel gehört nicht zum gekoppelten Server");
         // Only the path of the job target is kept. The host always comes from _base, which the
         // check above has made equal to it.
-        return vonDa.AbsolutePath.TrimEnd('/') + anhang;
+        return ziel.AbsolutePath.TrimEnd('/') + anhang;
     }
 
     // ---------- JSON und Versand ----------
